@@ -1,0 +1,9 @@
+/// <summary>
+/// Unit passed to PerformanceTimer.Duration. Values are positional, 0 to 2.
+/// </summary>
+public enum TimeFormat
+{
+    ms,
+    ns,
+    s
+}
