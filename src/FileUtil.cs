@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 
 using SYNEVELCommon;
+using IXVIRO.Objects;
 using STM;
 using STM.Objects;
 
@@ -221,12 +222,13 @@ namespace SYNEVEL.FileUtility
         {
             lock (Misc.MonitorObject)
             {
+                // Closed first, so that each share's removal still reaches the owner.
+                Close();
+
                 if (m_Shares != null)
                 {
                     m_Shares.eventFolderShare -= new FileUtilFolderShare(OnFolderShare);
                 }
-
-                Close();
             }
         }
 
@@ -416,6 +418,7 @@ namespace SYNEVEL.FileUtility
 
                                 v_Transfer.Status = FileTransferStatus.Waiting;
                                 raise_eventStartTransfer(new StartTransferEventArgs(v_Transfer));
+                                v_Transfer.Start();
                 			}
                 			else if (v_Type == FileTransferType.Receive)	// Request sending file list
                 			{
@@ -530,6 +533,7 @@ namespace SYNEVEL.FileUtility
 
                 				v_Transfer.Tag = v_Tag;
                 				v_Transfer.Error = v_Error;
+                				raise_eventStartTransfer(new StartTransferEventArgs(v_Transfer));
                 				v_Transfer.Status = FileTransferStatus.Aborted;
 							}
 						break;

@@ -362,12 +362,14 @@ namespace SYNEVEL.FileUtility
         }
 
         /// <summary>
-        /// Only managed cleanup; the false path does nothing.
+        /// Only managed cleanup; the false path does nothing. FileUtil is disposed before the
+        /// events are detached, so the owner still hears each share's removal.
         /// </summary>
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool a_Disposing)
         {
             if (a_Disposing)
             {
+                m_FileUtil.Dispose();
                 DetachEvents();
             }
         }

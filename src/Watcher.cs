@@ -115,12 +115,15 @@ namespace SYNEVEL.FileUtility
                 }
                 watch = m_Watches[index] as Watch;
                 watch.RemoveListener(a_Client);
-                // no more listeners
-                if (watch.Count == 0)
+                // Stops the whole thread only when no folder has a listener left.
+                stopthread = true;
+                for (int i = 0; i < m_Watches.Count; i++)
                 {
-                    // Stops the whole thread when this folder has no listeners, even if other
-                    // folders still have some.
-                    stopthread = true;
+                    if ((m_Watches[i] as Watch).Count > 0)
+                    {
+                        stopthread = false;
+                        break;
+                    }
                 }
             }
             finally
