@@ -910,6 +910,8 @@ namespace SYNEVEL.FileUtility
         {
             byte[] v_Buffer = new byte[PacketSize];
             int v_Packets = 0;
+            m_RateBytes = 0;
+            m_RateStart = DateTime.Now;
             foreach (Missing v_Piece in a_Pieces)
             {
                 int v_Pos = v_Piece.Pos;

@@ -98,7 +98,7 @@ namespace FileUtility.Tests
                 {
                     m_Held.Add(a_Action);
                 }
-                else
+                else if (!m_Queue.IsAddingCompleted)
                 {
                     m_Queue.Add(a_Action);
                 }
@@ -182,7 +182,10 @@ namespace FileUtility.Tests
 
         public void Dispose()
         {
-            Util.Dispose();
+            if (!m_Queue.IsAddingCompleted)
+            {
+                Util.Dispose();
+            }
             m_Queue.CompleteAdding();
         }
 
