@@ -976,6 +976,10 @@ namespace SYNEVEL.FileUtility
         /// </summary>
         private void ReadHellos()
         {
+            if (m_Udp.Available == 0)
+            {
+                return;
+            }
             byte[] v_Buffer = new byte[PacketSize + 64];
             while (m_Udp.Available > 0)
             {
@@ -984,6 +988,7 @@ namespace SYNEVEL.FileUtility
                 int? v_Pos = ReadDatagram(v_Buffer, v_Length);
                 if (v_Pos == -1 && v_Length >= 9 + HandshakeString.Length)
                 {
+                    ResetTimeoutTimer();
                     int v_Id = BitConverter.ToInt32(v_Buffer, 5 + HandshakeString.Length);
                     if (!m_Hellos.ContainsKey(v_Id))
                     {

@@ -15,7 +15,7 @@ namespace FileUtility.Tests
         /// <summary>
         /// A sends to the group; B and C save into files of their own, then run a_Started.
         /// </summary>
-        private void SendToTwo(Peer[] a_Peers, bool a_UseUdpUnicast, Action<Peer> a_Started)
+        private IFileTransfer SendToTwo(Peer[] a_Peers, bool a_UseUdpUnicast, Action<Peer> a_Started)
         {
             string v_File = MakeFile("out", "data.bin", 400000);
             foreach (Peer v_Peer in a_Peers.Skip(1))
@@ -31,11 +31,18 @@ namespace FileUtility.Tests
             IFileTransfer v_Sent = a_Peers[0].WaitEnded();
             Assert.Equal(FileTransferStatus.Completed, v_Sent.Status);
             Assert.True(v_Sent.UseMulticast);
-            Assert.Equal(2, v_Sent.Receivers.Count);
-            Assert.All(v_Sent.Receivers.Cast<ITransferReceiver>(), a_Receiver => Assert.Equal(FileTransferStatus.Completed, a_Receiver.Status));
-            foreach (Peer v_Peer in a_Peers.Skip(1))
+            return v_Sent;
+        }
+
+        /// <summary>
+        /// Each given receiver's copy equals the file, and the send lists it Completed.
+        /// </summary>
+        private void AssertReceived(IFileTransfer a_Sent, params Peer[] a_Receivers)
+        {
+            foreach (Peer v_Peer in a_Receivers)
             {
-                Assert.Equal(File.ReadAllBytes(v_File), File.ReadAllBytes(Path.Combine(Dir, "in", v_Peer.Name + ".bin")));
+                Assert.Equal(FileTransferStatus.Completed, a_Sent.Receivers.Cast<ITransferReceiver>().Single(a_Receiver => a_Receiver.Client == v_Peer).Status);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Dir, "out", "data.bin")), File.ReadAllBytes(Path.Combine(Dir, "in", v_Peer.Name + ".bin")));
             }
         }
 
@@ -44,7 +51,45 @@ namespace FileUtility.Tests
         [InlineData(true)]
         public void SendToTwoReceivers(bool a_UseUdpUnicast)
         {
-            SendToTwo(Join("A", "B", "C"), a_UseUdpUnicast, a_Peer => { });
+            Peer[] v_Peers = Join("A", "B", "C");
+            AssertReceived(SendToTwo(v_Peers, a_UseUdpUnicast, a_Peer => { }), v_Peers[1], v_Peers[2]);
+        }
+
+        /// <summary>
+        /// A send that no receiver takes ends Aborted: NoReceivers when none answers,
+        /// AllReceiversAborted when each one refuses it (having no SaveTo).
+        /// </summary>
+        [Theory]
+        [InlineData(1, FileTransferError.NoReceivers)]
+        [InlineData(3, FileTransferError.AllReceiversAborted)]
+        public void NobodyReceives(int a_Peers, FileTransferError a_Error)
+        {
+            Peer a = Join(new[] { "A", "B", "C" }.Take(a_Peers).ToArray())[0];
+            a.Util.Send(Peer.Room, "all", null, MakeFile("out", "data.bin", 100), Peer.Group, null, false);
+            IFileTransfer v_Sent = a.WaitEnded();
+            Assert.Equal(FileTransferStatus.Aborted, v_Sent.Status);
+            Assert.Equal(a_Error, v_Sent.Error);
+        }
+
+        /// <summary>
+        /// C hears nothing after answering, so it never reports its missing pieces: A aborts it
+        /// after its Timeout, and completes with B.
+        /// </summary>
+        [Fact]
+        public void ASilentReceiverDoesNotStopTheOthers()
+        {
+            Peer[] v_Peers = Join("A", "B", "C");
+            Peer c = v_Peers[2];
+            v_Peers[0].Started = a_Transfer => a_Transfer.Timeout = 3000;
+            IFileTransfer v_Sent = SendToTwo(v_Peers, false, a_Peer =>
+            {
+                if (a_Peer == c)
+                {
+                    c.Hold();
+                }
+            });
+            AssertReceived(v_Sent, v_Peers[1]);
+            Assert.Equal(FileTransferStatus.Aborted, v_Sent.Receivers.Cast<ITransferReceiver>().Single(a_Receiver => a_Receiver.Client == c).Status);
         }
 
         /// <summary>
@@ -63,13 +108,14 @@ namespace FileUtility.Tests
                     c.Release();
                 }
             };
-            SendToTwo(v_Peers, false, a_Peer =>
+            IFileTransfer v_Sent = SendToTwo(v_Peers, false, a_Peer =>
             {
                 if (a_Peer == c)
                 {
                     c.Hold();
                 }
             });
+            AssertReceived(v_Sent, v_Peers[1], c);
             Assert.Contains(FileTransferStatus.Repairing, Peer.Snapshot(a.Statuses));
         }
     }
