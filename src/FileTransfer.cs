@@ -791,6 +791,13 @@ namespace SYNEVEL.FileUtility
                 }
                 Status = FileTransferStatus.Sending;
                 m_Owner.ClientsCollected(this);
+                if (m_Closed && !m_Ended)
+                {
+                    // ClientsCollected could not open the listener and removed the transfer.
+                    m_Error = FileTransferError.SocketOpenFailed;
+                    Status = FileTransferStatus.Aborted;
+                    return;
+                }
                 if (!UseMulticast)
                 {
                     while (m_Socket == null)
