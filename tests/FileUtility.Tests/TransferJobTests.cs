@@ -135,16 +135,25 @@ namespace FileUtility.Tests
             Assert.Equal(FileTransferStatus.Completed, a.WaitEnded().Status);
         }
 
+        /// <summary>
+        /// A sends into B's share, slowed by B's MaxRate; returns A and B once data flows.
+        /// </summary>
+        private Peer[] StartSlowSend()
+        {
+            Peer[] v_Peers = Join("A", "B");
+            Peer b = v_Peers[1];
+            b.Util.Share(Peer.Room, b, Folder("in"), "In", 3);
+            b.Started = a_Transfer => a_Transfer.MaxRate = 50000;
+            v_Peers[0].Util.Send(Peer.Room, b, "In", MakeFile("out", "data.bin", 200000), IP, null, false);
+            Peer.WaitFor(() => Peer.Snapshot(b.Transfers).Count == 1 && b.Transfers[0].ProcessedBytes > 0);
+            return v_Peers;
+        }
+
         [Fact]
         public void AbortOnOneSideEndsTheOther()
         {
-            Peer[] v_Peers = Join("A", "B");
+            Peer[] v_Peers = StartSlowSend();
             Peer a = v_Peers[0], b = v_Peers[1];
-            b.Util.Share(Peer.Room, b, Folder("in"), "In", 3);
-            b.Started = a_Transfer => a_Transfer.MaxRate = 50000;
-
-            a.Util.Send(Peer.Room, b, "In", MakeFile("out", "data.bin", 200000), IP, null, false);
-            Peer.WaitFor(() => Peer.Snapshot(b.Transfers).Count == 1 && b.Transfers[0].ProcessedBytes > 0);
             b.Transfers[0].Abort();
             Assert.Equal(FileTransferStatus.Aborted, a.WaitEnded().Status);
             Assert.Equal(FileTransferStatus.Aborted, b.WaitEnded().Status);
@@ -170,13 +179,8 @@ namespace FileUtility.Tests
         [Fact]
         public void AbortTransferEndsTheTransfersWithThatIP()
         {
-            Peer[] v_Peers = Join("A", "B");
+            Peer[] v_Peers = StartSlowSend();
             Peer a = v_Peers[0], b = v_Peers[1];
-            b.Util.Share(Peer.Room, b, Folder("in"), "In", 3);
-            b.Started = a_Transfer => a_Transfer.MaxRate = 50000;
-
-            a.Util.Send(Peer.Room, b, "In", MakeFile("out", "data.bin", 200000), IP, null, false);
-            Peer.WaitFor(() => Peer.Snapshot(b.Transfers).Count == 1 && b.Transfers[0].ProcessedBytes > 0);
             a.Util.AbortTransfer(IP);
             Assert.Equal(FileTransferStatus.Aborted, a.WaitEnded().Status);
             Assert.Equal(FileTransferStatus.Aborted, b.WaitEnded().Status);
@@ -188,14 +192,9 @@ namespace FileUtility.Tests
         [Fact]
         public void DisposeEndsTransfersAndShares()
         {
-            Peer[] v_Peers = Join("A", "B");
+            Peer[] v_Peers = StartSlowSend();
             Peer a = v_Peers[0], b = v_Peers[1];
             a.Util.Share(Peer.Room, a, Folder("docs"), "Docs", 3);
-            b.Util.Share(Peer.Room, b, Folder("in"), "In", 3);
-            b.Started = a_Transfer => a_Transfer.MaxRate = 50000;
-
-            a.Util.Send(Peer.Room, b, "In", MakeFile("out", "data.bin", 200000), IP, null, false);
-            Peer.WaitFor(() => Peer.Snapshot(b.Transfers).Count == 1 && b.Transfers[0].ProcessedBytes > 0);
             a.Dispose();
             Assert.Equal(FileTransferStatus.Aborted, a.WaitEnded().Status);
             Assert.Equal(FileTransferStatus.Aborted, b.WaitEnded().Status);
