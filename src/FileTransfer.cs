@@ -854,7 +854,7 @@ namespace SYNEVEL.FileUtility
                 {
                     return false;
                 }
-                ArrayList v_Active = ActiveReceivers();
+                ArrayList v_Active;
                 lock (m_Owner.LockObject)
                 {
                     TransferReceiver.SetMissingReceived(m_Receivers, false);
