@@ -66,6 +66,7 @@ namespace SYNEVEL.FileUtility
         private Socket m_Socket;
         private Socket m_Udp;
         private Thread m_Thread;
+        private byte[] m_HelloBuffer;
 
         private int m_MaxRate;
         private int m_RateBytes;
@@ -987,7 +988,8 @@ namespace SYNEVEL.FileUtility
             {
                 return;
             }
-            byte[] v_Buffer = new byte[PacketSize + 64];
+            // Kept between calls: a multicast sender reads its own looped-back data here too.
+            byte[] v_Buffer = m_HelloBuffer ?? (m_HelloBuffer = new byte[PacketSize + 64]);
             while (m_Udp.Available > 0)
             {
                 EndPoint v_From = new IPEndPoint(IPAddress.Any, 0);
