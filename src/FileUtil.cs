@@ -409,7 +409,8 @@ namespace SYNEVEL.FileUtility
 									v_Path = "";
 								}
 
-                                v_Transfer = FileTransfer.InitReceiving(this, a_Classroom, a_Dest, a_Sender, v_Path + v_FilePath, v_TransferSize, v_ClientId);
+                                // Only the name's last part is taken, so the file stays in the share (or in SaveTo)
+                                v_Transfer = FileTransfer.InitReceiving(this, a_Classroom, a_Dest, a_Sender, v_Path + Misc.GetFileName(v_FilePath), v_TransferSize, v_ClientId);
                                 v_Transfer.Hash = v_FilePath2;
                                 v_Transfer.IP = v_RemoteIP;
 
@@ -428,7 +429,7 @@ namespace SYNEVEL.FileUtility
                                 	v_Path = v_Prop.ValueString;
 								}
                 				v_Share = GetLocalShare(a_Classroom, a_Dest, v_Path);
-                				if (v_Share == null)
+                				if (v_Share == null || !Misc.InFolder(v_Share.Path, v_FilePath))
                 				{
                 					SendError(a_Classroom, a_Sender, v_FilePath, FileTransferType.Receive, v_Tag, FileTransferError.PathNotShared);
                 					break;
@@ -1230,7 +1231,9 @@ namespace SYNEVEL.FileUtility
                     }
                 }
         
-                a_Transfer.HandshakeString = Convert.ToString( m_HandshakeCounter++ );
+                byte[] v_Secret = new byte[16];
+                new System.Security.Cryptography.RNGCryptoServiceProvider().GetBytes(v_Secret);
+                a_Transfer.HandshakeString = BitConverter.ToString(v_Secret).Replace("-", "");
                 
                 StartListen( ref v_Port );
                 if ( v_Port == -1 )
@@ -1245,6 +1248,7 @@ namespace SYNEVEL.FileUtility
                 {
                     SendError( a_Transfer.Classroom, a_Transfer.Destination, a_Transfer.Filename, a_Transfer.Type, a_Transfer.Tag, FileTransferError.SocketOpenFailed );
                     RemoveTransfer( a_Transfer );
+                    CheckListenerThreadNeed();
                     return;
                 }
             }
@@ -1648,6 +1652,8 @@ namespace SYNEVEL.FileUtility
                         Logger.LoggerClient.Log.LogInformation( "File", "FILE: " + string.Format("Incoming connection from {0}", v_Addr.ToString()) );
                         v_Data = new Byte[128];
                         Array.Clear(v_Data, 0, 128);
+                        // A client that sends nothing holds the listener for the ten tries only
+                        v_Sock.ReceiveTimeout = 300;
                         v_Str = null;
                         for (v_i = 0; v_i < 10; v_i++)
                         {
@@ -1678,9 +1684,11 @@ namespace SYNEVEL.FileUtility
                         ArrayList v_List = m_Transfers;
                         if (v_List != null)
                         {
-                            for (v_i = m_Transfers.Count-1; v_i>=0; v_i--)
+                            lock (v_List)
                             {
-                                v_Transfer = m_Transfers[v_i] as FileTransfer;
+                            for (v_i = v_List.Count-1; v_i>=0; v_i--)
+                            {
+                                v_Transfer = v_List[v_i] as FileTransfer;
                                 if ((v_Transfer.Type == FileTransferType.Send) && 
                                 (v_Transfer.SocketInterface == null) &&
                                 (v_Transfer.HandshakeString != null) &&
@@ -1691,6 +1699,7 @@ namespace SYNEVEL.FileUtility
                                     v_Transfer.Status = FileTransferStatus.Sending;
                                     v_Ready = true;
                                 }
+                            }
                             }
                         }
                         if(!v_Ready)

@@ -367,7 +367,8 @@ namespace SYNEVEL.FileUtility
         /// </summary>
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool a_Disposing)
         {
-            if (a_Disposing)
+            // A second Dispose finds m_FileUtil already null and does nothing.
+            if (a_Disposing && m_FileUtil != null)
             {
                 m_FileUtil.Dispose();
                 DetachEvents();

@@ -36,6 +36,17 @@ namespace SYNEVEL.FileUtility
         }
 
         /// <summary>
+        /// Whether a file name put after a folder, as the transfers put it, stays inside that
+        /// folder. Backslashes count as separators, as GetFileName counts them.
+        /// </summary>
+        public static bool InFolder(string a_Folder, string a_File)
+        {
+            char v_Separator = Path.DirectorySeparatorChar;
+            string v_Folder = Path.GetFullPath(a_Folder.Replace('\\', v_Separator)).TrimEnd(v_Separator) + v_Separator;
+            return Path.GetFullPath((a_Folder + a_File).Replace('\\', v_Separator)).StartsWith(v_Folder, System.StringComparison.Ordinal);
+        }
+
+        /// <summary>
         /// This machine's own IPv4 address, found as FileUtil.ClientsCollected finds it.
         /// </summary>
         public static IPAddress LocalAddress()

@@ -28,14 +28,13 @@ internal class PerformanceTimer : IDisposable
                 num = 1000.0;
                 break;
             case TimeFormat.ns:
-                // Whatever the enum name says, ns scales by 1,000,000.
-                num = 1000000.0;
+                num = 1000000000.0;
                 break;
             case TimeFormat.s:
                 num = 1.0;
                 break;
             default:
-                // Unknown values fall back to the same scale as ns.
+                // Unknown values scale by 1,000,000.
                 num = 1000000.0;
                 break;
         }

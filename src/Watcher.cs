@@ -236,21 +236,28 @@ namespace SYNEVEL.FileUtility
 
         private void StopThread()
         {
-            if (RunThread == true)
+            // The flag and the thread are taken together under the monitor, so a thread that
+            // AddListener starts meanwhile is neither joined nor lost.
+            Thread thread = null;
+            lock (m_MonitorObject)
+            {
+                if (RunThread == true)
+                {
+                    RunThread = false;
+                    thread = m_Thread;
+                    m_Thread = null;
+                }
+            }
+            if (thread != null)
             {
                 Logger.LoggerClient.Log.LogInformation("File", ("FILE: " + "Stopping watcher thread"));
-                RunThread = false;
-                if (m_Thread != null)
+                // Waits up to one second for the loop to notice the flag, then forces an
+                // abort.
+                if (thread.Join(1000) == false)
                 {
-                    // Waits up to one second for the loop to notice the flag, then forces an
-                    // abort.
-                    if (m_Thread.Join(1000) == false)
-                    {
-                        Logger.LoggerClient.Log.LogInformation("File", ("FILE: " + "Watcher thread did not respond to terminate command, aborting"));
-                        m_Thread.Abort();
-                    }
+                    Logger.LoggerClient.Log.LogInformation("File", ("FILE: " + "Watcher thread did not respond to terminate command, aborting"));
+                    thread.Abort();
                 }
-                m_Thread = null;
             }
         }
 
@@ -343,16 +350,19 @@ namespace SYNEVEL.FileUtility
                         Monitor.Enter(Misc.MonitorObject);
                         try
                         {
+                            // Listeners are read under m_MonitorObject, so a listener change on another
+                            // thread waits until the updates are sent.
+                            lock (m_MonitorObject)
+                            {
                             for (int i = 0; i < watches_update.Count; i++)
                             {
                                 watch = watches_update[i] as Watch;
 
-                                // Listeners is read outside m_MonitorObject, so concurrent
-                                // listener changes can race with this loop.
                                 for (int j = 0; j < watch.Listeners.Count; j++)
                                 {
                                     m_Owner.SendFolderUpdated(watch.Classroom, watch.Dest, watch.Listeners[j], watch.Path);
                                 }
+                            }
                             }
                         }
                         finally

@@ -83,6 +83,48 @@ namespace FileUtility.Tests
             Assert.Equal(new object[] { v_Receivers[1] }, TransferReceiver.GetClientsWithMissingValue(v_Receivers, true).ToArray());
         }
 
+        private class WatchOwner : IWatcherOwner
+        {
+            public Action<object> Sent;
+
+            public void SendFolderUpdated(object a_Classroom, object a_Dest, object a_Receiver, string a_Path)
+            {
+                Sent(a_Receiver);
+            }
+        }
+
+        /// <summary>
+        /// A listener removed on another thread while the updates go out waits for them, so the
+        /// listener after it still gets its update.
+        /// </summary>
+        [Fact]
+        public void AListenerRemovedDuringTheUpdatesLeavesTheOthersTheirs()
+        {
+            var v_Heard = new System.Collections.Generic.List<object>();
+            WatchOwner v_Owner = new WatchOwner();
+            Watcher v_Watcher = new Watcher(v_Owner);
+            v_Owner.Sent = a_Receiver =>
+            {
+                lock (v_Heard)
+                {
+                    v_Heard.Add(a_Receiver);
+                }
+                if ("first".Equals(a_Receiver))
+                {
+                    System.Threading.Thread v_Remover = new System.Threading.Thread(() => v_Watcher.RemoveListener("Room", "B", Dir, "first"));
+                    v_Remover.Start();
+                    v_Remover.Join(500);
+                }
+            };
+            v_Watcher.Interval = 100;
+            v_Watcher.AddFolder("Room", "B", Dir);
+            v_Watcher.AddListener("Room", "B", Dir, "first");
+            v_Watcher.AddListener("Room", "B", Dir, "second");
+            System.Threading.Thread.Sleep(1500);
+            v_Watcher.Dispose();
+            Assert.Equal(new object[] { "first", "second" }, Peer.Snapshot(v_Heard));
+        }
+
         [Fact]
         public void AReceiveWhoseHashDiffersIsCorrupted()
         {

@@ -92,11 +92,13 @@ namespace FileUtility.Tests
         [Theory]
         [InlineData("Docs", "missing.bin", FileTransferError.FileNotFound)]
         [InlineData("Nope", "data.bin", FileTransferError.PathNotShared)]
+        [InlineData("Docs", "..\\out\\data.bin", FileTransferError.PathNotShared)]
         public void GetErrorsComeBackWithTheTag(string a_RemotePath, string a_Name, FileTransferError a_Error)
         {
             Peer[] v_Peers = Join("A", "B");
             Peer a = v_Peers[0], b = v_Peers[1];
             MakeFile("docs", "data.bin", 100);
+            MakeFile("out", "data.bin", 100);
             b.Util.Share(Peer.Room, b, Path.Combine(Dir, "docs"), "Docs", 3);
 
             a.Util.Get(Peer.Room, b, a_RemotePath, a_Name, IP, "mine");
