@@ -67,12 +67,10 @@ namespace SYNEVEL.FileUtility
 			[MethodImpl(MethodImplOptions.Synchronized)]
 				add {
 					this.m_FolderShare = ( FileUtilFolderShare ) Delegate.Combine( this.m_FolderShare, value );
-					GC.KeepAlive( this );
 				}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 				remove {
 					this.m_FolderShare = ( FileUtilFolderShare ) Delegate.Remove( this.m_FolderShare, value );
-					GC.KeepAlive( this );
 				}
 		}
 		
@@ -87,12 +85,10 @@ namespace SYNEVEL.FileUtility
 			[MethodImpl(MethodImplOptions.Synchronized)]
 				add {
 					this.m_FileListReceived = ( FileUtilFileListReceived ) Delegate.Combine( this.m_FileListReceived, value );
-					GC.KeepAlive( this );
 				}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 				remove {
 					this.m_FileListReceived = ( FileUtilFileListReceived ) Delegate.Remove( this.m_FileListReceived, value );
-					GC.KeepAlive( this );
 				}
 		}
 		
@@ -107,12 +103,10 @@ namespace SYNEVEL.FileUtility
 			[MethodImpl(MethodImplOptions.Synchronized)]
 				add {
 					this.m_ShareListReceived = ( FileUtilShareListReceived ) Delegate.Combine( this.m_ShareListReceived, value );
-					GC.KeepAlive( this );
 				}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 				remove {
 					this.m_ShareListReceived = ( FileUtilShareListReceived ) Delegate.Remove( this.m_ShareListReceived, value );
-					GC.KeepAlive( this );
 				}
 		}
 		
@@ -129,12 +123,10 @@ namespace SYNEVEL.FileUtility
         	[MethodImpl(MethodImplOptions.Synchronized)]
       			add {
 				this.m_StartTransfer = ( FileUtilStartTransfer ) Delegate.Combine( this.m_StartTransfer, value );
-				GC.KeepAlive( this );
 			}		
 			[MethodImpl(MethodImplOptions.Synchronized)]
     			remove {
 				this.m_StartTransfer = ( FileUtilStartTransfer ) Delegate.Remove( this.m_StartTransfer, value );
-				GC.KeepAlive( this );
 			}		
         		
         }
@@ -149,12 +141,10 @@ namespace SYNEVEL.FileUtility
 			[MethodImpl(MethodImplOptions.Synchronized)]
 				add {
 					this.m_FolderUpdated = ( FileUtilFolderUpdated ) Delegate.Combine( this.m_FolderUpdated, value );
-					GC.KeepAlive( this );
 				}
 			[MethodImpl(MethodImplOptions.Synchronized)]
 				remove {
 					this.m_FolderUpdated = ( FileUtilFolderUpdated ) Delegate.Remove( this.m_FolderUpdated, value );
-					GC.KeepAlive( this );
 				}
 		}
 		
@@ -1741,8 +1731,6 @@ namespace SYNEVEL.FileUtility
             Dispose ( true ) ;
             // Do not allow this object to be finalized again.
             GC.SuppressFinalize ( this ) ;
-            // Making sure it will not get garbage collected
-            GC.KeepAlive( this );
             
         }
         #endregion

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.IO;
-using System.Runtime.InteropServices;
 using IXVIRO.Objects;
 
 namespace SYNEVEL.FileUtility
@@ -44,9 +43,7 @@ namespace SYNEVEL.FileUtility
 
         bool UseTimeout
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get;
-            [param: MarshalAs(UnmanagedType.U1)]
             set;
         }
 
@@ -54,7 +51,6 @@ namespace SYNEVEL.FileUtility
 
         bool UseMulticast
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get;
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Threading;
 using SYNEVELCommon;
 using IXVIRO.Objects;
@@ -23,14 +22,12 @@ namespace SYNEVEL.FileUtility
             add
             {
                 m_FolderShare = (FileUtilFolderShare)System.Delegate.Combine(m_FolderShare, value);
-                GC.KeepAlive(this);
             }
 
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
                 m_FolderShare = (FileUtilFolderShare)System.Delegate.Remove(m_FolderShare, value);
-                GC.KeepAlive(this);
             }
         }
 
@@ -48,14 +45,12 @@ namespace SYNEVEL.FileUtility
             add
             {
                 m_FileListReceived = (FileUtilFileListReceived)System.Delegate.Combine(m_FileListReceived, value);
-                GC.KeepAlive(this);
             }
 
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
                 m_FileListReceived = (FileUtilFileListReceived)System.Delegate.Remove(m_FileListReceived, value);
-                GC.KeepAlive(this);
             }
         }
 
@@ -71,14 +66,12 @@ namespace SYNEVEL.FileUtility
             add
             {
                 m_ShareListReceived = (FileUtilShareListReceived)System.Delegate.Combine(m_ShareListReceived, value);
-                GC.KeepAlive(this);
             }
 
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
                 m_ShareListReceived = (FileUtilShareListReceived)System.Delegate.Remove(m_ShareListReceived, value);
-                GC.KeepAlive(this);
             }
         }
 
@@ -94,14 +87,12 @@ namespace SYNEVEL.FileUtility
             add
             {
                 m_StartTransfer = (FileUtilStartTransfer)System.Delegate.Combine(m_StartTransfer, value);
-                GC.KeepAlive(this);
             }
 
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
                 m_StartTransfer = (FileUtilStartTransfer)System.Delegate.Remove(m_StartTransfer, value);
-                GC.KeepAlive(this);
             }
         }
 
@@ -117,14 +108,12 @@ namespace SYNEVEL.FileUtility
             add
             {
                 m_FolderUpdated = (FileUtilFolderUpdated)System.Delegate.Combine(m_FolderUpdated, value);
-                GC.KeepAlive(this);
             }
 
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
                 m_FolderUpdated = (FileUtilFolderUpdated)System.Delegate.Remove(m_FolderUpdated, value);
-                GC.KeepAlive(this);
             }
         }
 
@@ -161,7 +150,6 @@ namespace SYNEVEL.FileUtility
             m_FileUtil.eventShareListReceived += OnShareListReceived;
             m_FileUtil.eventFolderShare += OnFolderShare;
             m_FileUtil.eventFolderUpdated += OnFolderUpdated;
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -184,13 +172,11 @@ namespace SYNEVEL.FileUtility
         public void Close()
         {
             m_FileUtil.Close();
-            GC.KeepAlive(this);
         }
 
         public void PassData(object a_Classroom, object a_Dest, object a_Sender, object a_Data)
         {
             m_FileUtil.PassData(a_Classroom, a_Dest, a_Sender, a_Data);
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -198,7 +184,7 @@ namespace SYNEVEL.FileUtility
         /// exceptions from FileUtil.Send surface on that thread rather than here.
         /// </summary>
         public void Send(object a_Classroom, object a_Dest, string a_RemotePath, string a_File, string a_IP,
-            object a_Tag, [MarshalAs(UnmanagedType.U1)] bool a_UseUDPUnicast)
+            object a_Tag, bool a_UseUDPUnicast)
         {
             // The order must match the parameter order of FileUtil.delegateSend, because the array
             // is spread positionally when DelegateArgs invokes it.
@@ -214,7 +200,6 @@ namespace SYNEVEL.FileUtility
             array[6] = a_UseUDPUnicast;
             var args = new DelegateArgs(new FileUtil.delegateSend(m_FileUtil.Send), array);
             ThreadPool.QueueUserWorkItem(DelegateArgs.Invoke, args);
-            GC.KeepAlive(this);
         }
 
         public void Get(object a_Classroom, object a_Dest, string a_RemotePath, string a_File, string a_IP,
@@ -231,7 +216,6 @@ namespace SYNEVEL.FileUtility
             array[5] = a_Tag;
             var args = new DelegateArgs(new FileUtil.delegateGet(m_FileUtil.Get), array);
             ThreadPool.QueueUserWorkItem(DelegateArgs.Invoke, args);
-            GC.KeepAlive(this);
         }
 
         public void AbortTransfer(string a_IP)
@@ -242,7 +226,6 @@ namespace SYNEVEL.FileUtility
             array[0] = a_IP;
             var args = new DelegateArgs(new FileUtil.delegateAbortTransfer(m_FileUtil.AbortTransfer), array);
             ThreadPool.QueueUserWorkItem(DelegateArgs.Invoke, args);
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -260,7 +243,6 @@ namespace SYNEVEL.FileUtility
             array[4] = a_AccessRights;
             var delegateArgs = new DelegateArgs(new FileUtil.delegateShare(m_FileUtil.Share), array);
             delegateArgs.D.DynamicInvoke(delegateArgs.A);
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -274,50 +256,41 @@ namespace SYNEVEL.FileUtility
             array[2] = a_Name;
             var delegateArgs = new DelegateArgs(new FileUtil.delegateRemoveShare(m_FileUtil.RemoveShare), array);
             delegateArgs.D.DynamicInvoke(delegateArgs.A);
-            GC.KeepAlive(this);
         }
 
         public IShareItem GetLocalShare(object a_Classroom, object a_Dest, string a_Path)
         {
-            var localShare = m_FileUtil.GetLocalShare(a_Classroom, a_Dest, a_Path);
-            GC.KeepAlive(this);
-            return localShare;
+            return m_FileUtil.GetLocalShare(a_Classroom, a_Dest, a_Path);
         }
 
         public void GetShareList(object a_Classroom, object a_Dest)
         {
             m_FileUtil.GetShareList(a_Classroom, a_Dest);
-            GC.KeepAlive(this);
         }
 
         public void GetShareFileList(object a_Classroom, object a_Dest, string a_Path)
         {
             m_FileUtil.GetShareFileList(a_Classroom, a_Dest, a_Path);
-            GC.KeepAlive(this);
         }
 
         public void WatchFolder(object a_Classroom, object a_Dest, string a_Path)
         {
             m_FileUtil.WatchFolder(a_Classroom, a_Dest, a_Path);
-            GC.KeepAlive(this);
         }
 
         public void RemoveWatchFolder(object a_Classroom, object a_Dest, string a_Path)
         {
             m_FileUtil.RemoveWatchFolder(a_Classroom, a_Dest, a_Path);
-            GC.KeepAlive(this);
         }
 
         public void ListenFolder(object a_Classroom, object a_Dest, object a_Listener, string a_RemotePath)
         {
             m_FileUtil.ListenFolder(a_Classroom, a_Dest, a_Listener, a_RemotePath);
-            GC.KeepAlive(this);
         }
 
         public void RemoveListenFolder(object a_Classroom, object a_Dest, object a_Listener, string a_RemotePath)
         {
             m_FileUtil.RemoveListenFolder(a_Classroom, a_Dest, a_Listener, a_RemotePath);
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -328,14 +301,12 @@ namespace SYNEVEL.FileUtility
         {
             raise_eventFolderUpdated(a_Args);
             m_Owner?.OnFolderUpdated(a_Args.Classroom, a_Args.Sender, a_Args.Path, a_Args.IsShare);
-            GC.KeepAlive(this);
         }
 
         private void OnFolderShare(FolderShareEventArgs a_Args)
         {
             raise_eventFolderShare(a_Args);
             m_Owner?.OnFolderShare(a_Args.Share, a_Args.Removed);
-            GC.KeepAlive(this);
         }
 
         private void OnFileListReceived(FileListReceivedEventArgs a_Args)
@@ -343,7 +314,6 @@ namespace SYNEVEL.FileUtility
             raise_eventFileListReceived(a_Args);
             // The cast throws InvalidCastException if Files is not an object array.
             m_Owner?.OnFileListReceived(a_Args.Classroom, a_Args.Client, a_Args.Path, (object[])a_Args.Files, a_Args.IsShare);
-            GC.KeepAlive(this);
         }
 
         private void OnShareListReceived(ShareListReceivedEventArgs a_Args)
@@ -351,21 +321,19 @@ namespace SYNEVEL.FileUtility
             raise_eventShareListReceived(a_Args);
             // The cast throws InvalidCastException if Shares is not an object array.
             m_Owner?.OnShareListReceived(a_Args.Classroom, a_Args.Destination, (object[])a_Args.Shares);
-            GC.KeepAlive(this);
         }
 
         private void OnStartTransfer(StartTransferEventArgs a_Args)
         {
             raise_eventStartTransfer(a_Args);
             m_Owner?.OnStartTransfer(a_Args.Transfer);
-            GC.KeepAlive(this);
         }
 
         /// <summary>
         /// Only managed cleanup; the false path does nothing. FileUtil is disposed before the
         /// events are detached, so the owner still hears each share's removal.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool a_Disposing)
+        protected virtual void Dispose(bool a_Disposing)
         {
             // A second Dispose finds m_FileUtil already null and does nothing.
             if (a_Disposing && m_FileUtil != null)
@@ -379,7 +347,6 @@ namespace SYNEVEL.FileUtility
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 /// <summary>
 /// m_iStart, m_iStop and m_iFrequency are never set in this class, so Duration divides by a zero
@@ -45,7 +44,7 @@ internal class PerformanceTimer : IDisposable
     public double Duration() =>
         Duration(TimeFormat.ms);
 
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool a_Disposing)
+    protected virtual void Dispose(bool a_Disposing)
     {
         if (a_Disposing)
         {

@@ -252,7 +252,6 @@ namespace SYNEVEL.FileUtility
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
     }
 }

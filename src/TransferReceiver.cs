@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Runtime.InteropServices;
 using IXVIRO.Objects;
 
 namespace SYNEVEL.FileUtility
@@ -46,7 +45,6 @@ namespace SYNEVEL.FileUtility
             set => m_Error = value;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object a_Compare)
         {
             if (a_Compare == null)
@@ -69,7 +67,6 @@ namespace SYNEVEL.FileUtility
             // A receiver whose Client is null never equals anything, not even itself.
             if (m_Client == null)
             {
-                GC.KeepAlive(this);
                 return false;
             }
 
@@ -77,7 +74,6 @@ namespace SYNEVEL.FileUtility
             // same client compare equal.
             if (m_Client.Equals(Client))
             {
-                GC.KeepAlive(this);
                 return true;
             }
 
@@ -88,7 +84,6 @@ namespace SYNEVEL.FileUtility
         /// Updates only the first receiver matching the client, and returns false if none matches.
         /// Duplicates after the first keep their old status.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool SetStatus(ArrayList a_Receivers, object a_Client, FileTransferStatus a_Status)
         {
             var count = a_Receivers.Count;
@@ -171,7 +166,7 @@ namespace SYNEVEL.FileUtility
         /// Sets the flag on every receiver. Typically cleared before asking for missing packets and
         /// then checked with GetClientsWithMissingValue.
         /// </summary>
-        public static void SetMissingReceived(ArrayList a_Receivers, [MarshalAs(UnmanagedType.U1)] bool a_Value)
+        public static void SetMissingReceived(ArrayList a_Receivers, bool a_Value)
         {
             var count = a_Receivers.Count;
             var num = 0;
@@ -190,7 +185,7 @@ namespace SYNEVEL.FileUtility
         /// receivers that have not reported yet.
         /// </summary>
         public static ArrayList GetClientsWithMissingValue(ArrayList a_Receivers,
-            [MarshalAs(UnmanagedType.U1)] bool a_Value)
+            bool a_Value)
         {
             var arrayList = new ArrayList();
             var count = a_Receivers.Count;

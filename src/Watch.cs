@@ -112,7 +112,6 @@ namespace SYNEVEL.FileUtility
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
     }
 }

@@ -398,7 +398,6 @@ namespace SYNEVEL.FileUtility
         {
             Dispose(true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
     }
 }
