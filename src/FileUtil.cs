@@ -74,10 +74,10 @@ namespace SYNEVEL.FileUtility
 				}
 		}
 		
-		protected void raise_eventFolderShare( FolderShareEventArgs value0 ) {
-			FileUtilFolderShare v_ = this.m_FolderShare;
-			if ( v_ != null ) {
-				v_( value0 );
+		protected void raise_eventFolderShare( FolderShareEventArgs a_Args ) {
+			FileUtilFolderShare v_Handler = this.m_FolderShare;
+			if ( v_Handler != null ) {
+				v_Handler( a_Args );
 			}
 		}
 
@@ -92,10 +92,10 @@ namespace SYNEVEL.FileUtility
 				}
 		}
 		
-		protected void raise_eventFileListReceived( FileListReceivedEventArgs value0 ) {
-			FileUtilFileListReceived v_ = this.m_FileListReceived;
-			if ( v_ != null ) {
-				v_( value0 );
+		protected void raise_eventFileListReceived( FileListReceivedEventArgs a_Args ) {
+			FileUtilFileListReceived v_Handler = this.m_FileListReceived;
+			if ( v_Handler != null ) {
+				v_Handler( a_Args );
 			}
 		}
 
@@ -110,10 +110,10 @@ namespace SYNEVEL.FileUtility
 				}
 		}
 		
-		protected void raise_eventShareListReceived( ShareListReceivedEventArgs value0 ) {
-			FileUtilShareListReceived v_ = this.m_ShareListReceived;
-			if ( v_ != null ) {
-				v_( value0 );
+		protected void raise_eventShareListReceived( ShareListReceivedEventArgs a_Args ) {
+			FileUtilShareListReceived v_Handler = this.m_ShareListReceived;
+			if ( v_Handler != null ) {
+				v_Handler( a_Args );
 			}
 		}
 
@@ -130,10 +130,10 @@ namespace SYNEVEL.FileUtility
 			}		
         		
         }
-    	protected void raise_eventStartTransfer( StartTransferEventArgs value0 ) {
-			FileUtilStartTransfer v_ = this.m_StartTransfer;
-			if ( v_ != null ) {
-				v_( value0 );
+    	protected void raise_eventStartTransfer( StartTransferEventArgs a_Args ) {
+			FileUtilStartTransfer v_Handler = this.m_StartTransfer;
+			if ( v_Handler != null ) {
+				v_Handler( a_Args );
 			}
 		}
 
@@ -148,10 +148,10 @@ namespace SYNEVEL.FileUtility
 				}
 		}
 		
-		protected void raise_eventFolderUpdated( FolderUpdatedEventArgs value0 ) {
-			FileUtilFolderUpdated v_ = this.m_FolderUpdated;
-			if ( v_ != null ) {
-				v_( value0 );
+		protected void raise_eventFolderUpdated( FolderUpdatedEventArgs a_Args ) {
+			FileUtilFolderUpdated v_Handler = this.m_FolderUpdated;
+			if ( v_Handler != null ) {
+				v_Handler( a_Args );
 			}
 		}
         // Event

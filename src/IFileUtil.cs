@@ -31,12 +31,12 @@ namespace SYNEVEL.FileUtility
             }
         }
 
-        protected virtual void raise_eventFolderShare(FolderShareEventArgs value0)
+        protected virtual void raise_eventFolderShare(FolderShareEventArgs a_Args)
         {
             // Copied to a local first, so a handler removed on another thread between the null
             // check and the call cannot cause a null reference.
             var @event = m_FolderShare;
-            @event?.Invoke(value0);
+            @event?.Invoke(a_Args);
         }
 
         public virtual event FileUtilFileListReceived eventFileListReceived
@@ -54,10 +54,10 @@ namespace SYNEVEL.FileUtility
             }
         }
 
-        protected virtual void raise_eventFileListReceived(FileListReceivedEventArgs value0)
+        protected virtual void raise_eventFileListReceived(FileListReceivedEventArgs a_Args)
         {
             var @event = m_FileListReceived;
-            @event?.Invoke(value0);
+            @event?.Invoke(a_Args);
         }
 
         public virtual event FileUtilShareListReceived eventShareListReceived
@@ -75,10 +75,10 @@ namespace SYNEVEL.FileUtility
             }
         }
 
-        protected virtual void raise_eventShareListReceived(ShareListReceivedEventArgs value0)
+        protected virtual void raise_eventShareListReceived(ShareListReceivedEventArgs a_Args)
         {
             var @event = m_ShareListReceived;
-            @event?.Invoke(value0);
+            @event?.Invoke(a_Args);
         }
 
         public virtual event FileUtilStartTransfer eventStartTransfer
@@ -96,10 +96,10 @@ namespace SYNEVEL.FileUtility
             }
         }
 
-        protected virtual void raise_eventStartTransfer(StartTransferEventArgs value0)
+        protected virtual void raise_eventStartTransfer(StartTransferEventArgs a_Args)
         {
             var @event = m_StartTransfer;
-            @event?.Invoke(value0);
+            @event?.Invoke(a_Args);
         }
 
         public virtual event FileUtilFolderUpdated eventFolderUpdated
@@ -117,10 +117,10 @@ namespace SYNEVEL.FileUtility
             }
         }
 
-        protected virtual void raise_eventFolderUpdated(FolderUpdatedEventArgs value0)
+        protected virtual void raise_eventFolderUpdated(FolderUpdatedEventArgs a_Args)
         {
             var @event = m_FolderUpdated;
-            @event?.Invoke(value0);
+            @event?.Invoke(a_Args);
         }
 
         private FileUtilFolderShare m_FolderShare;

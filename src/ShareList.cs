@@ -205,13 +205,13 @@ namespace SYNEVEL.FileUtility
         public virtual event FileUtilFolderShare eventFolderShare;
 
 
-        protected virtual void raise_eventFolderShare(FolderShareEventArgs value0)
+        protected virtual void raise_eventFolderShare(FolderShareEventArgs a_Args)
         {
-            FileUtilFolderShare handlereventFolderShare
+            FileUtilFolderShare handler
            = eventFolderShare;
-            if (handlereventFolderShare != null)
+            if (handler != null)
             {
-                handlereventFolderShare(value0);
+                handler(a_Args);
             }
         }
 
@@ -239,9 +239,9 @@ namespace SYNEVEL.FileUtility
         /// <summary>
         /// Dispose(true) removes every share, so subscribers get one removal event per share.
         /// </summary>
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool a_Disposing)
         {
-            if (A_0)
+            if (a_Disposing)
             {
                 // Cleaning managed recources
                 ClearUp();

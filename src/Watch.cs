@@ -99,9 +99,9 @@ namespace SYNEVEL.FileUtility
         }
 
 
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool a_Disposing)
         {
-            if (A_0)
+            if (a_Disposing)
             {
                 // Cleaning managed recources
                 ClearUp();
