@@ -52,27 +52,27 @@ namespace SYNEVEL.FileUtility
                 return false;
             }
 
-            object m_Client;
+            object client;
             // Exact type match only, so a subclass of TransferReceiver is compared as a raw client
             // rather than through its Client.
             if (a_Compare.GetType().Equals(typeof(TransferReceiver)))
             {
-                m_Client = (a_Compare as TransferReceiver).Client;
+                client = (a_Compare as TransferReceiver).Client;
             }
             else
             {
-                m_Client = a_Compare;
+                client = a_Compare;
             }
 
             // A receiver whose Client is null never equals anything, not even itself.
-            if (m_Client == null)
+            if (client == null)
             {
                 return false;
             }
 
             // Equality follows the client's own Equals, so two different receiver objects for the
             // same client compare equal.
-            if (m_Client.Equals(Client))
+            if (client.Equals(Client))
             {
                 return true;
             }
@@ -87,23 +87,23 @@ namespace SYNEVEL.FileUtility
         public static bool SetStatus(ArrayList a_Receivers, object a_Client, FileTransferStatus a_Status)
         {
             var count = a_Receivers.Count;
-            var num = 0;
-            if (num < count)
+            var i = 0;
+            if (i < count)
             {
                 do
                 {
                     // as yields null for a non-receiver entry, and the next line would then throw;
                     // the list must hold only TransferReceiver objects.
                     var transferReceiver =
-                        a_Receivers[num] as TransferReceiver;
+                        a_Receivers[i] as TransferReceiver;
                     if (transferReceiver.Equals(a_Client))
                     {
                         transferReceiver.m_Status = a_Status;
                         return true;
                     }
 
-                    num++;
-                } while (num < count);
+                    i++;
+                } while (i < count);
             }
 
             return false;
@@ -117,20 +117,20 @@ namespace SYNEVEL.FileUtility
         {
             var arrayList = new ArrayList();
             var count = a_Receivers.Count;
-            var num = 0;
-            if (num < count)
+            var i = 0;
+            if (i < count)
             {
                 do
                 {
                     var transferReceiver =
-                        a_Receivers[num] as TransferReceiver;
+                        a_Receivers[i] as TransferReceiver;
                     if (transferReceiver.Status == a_Status)
                     {
                         arrayList.Add(transferReceiver);
                     }
 
-                    num++;
-                } while (num < count);
+                    i++;
+                } while (i < count);
             }
 
             return arrayList;
@@ -143,20 +143,20 @@ namespace SYNEVEL.FileUtility
         {
             var arrayList = new ArrayList();
             var count = a_Receivers.Count;
-            var num = 0;
-            if (num < count)
+            var i = 0;
+            if (i < count)
             {
                 do
                 {
                     var transferReceiver =
-                        a_Receivers[num] as TransferReceiver;
+                        a_Receivers[i] as TransferReceiver;
                     if (transferReceiver.Status != a_Status)
                     {
                         arrayList.Add(transferReceiver);
                     }
 
-                    num++;
-                } while (num < count);
+                    i++;
+                } while (i < count);
             }
 
             return arrayList;
@@ -169,14 +169,14 @@ namespace SYNEVEL.FileUtility
         public static void SetMissingReceived(ArrayList a_Receivers, bool a_Value)
         {
             var count = a_Receivers.Count;
-            var num = 0;
-            if (num < count)
+            var i = 0;
+            if (i < count)
             {
                 do
                 {
-                    (a_Receivers[num] as TransferReceiver).MissingReceived = a_Value;
-                    num++;
-                } while (num < count);
+                    (a_Receivers[i] as TransferReceiver).MissingReceived = a_Value;
+                    i++;
+                } while (i < count);
             }
         }
 
@@ -189,20 +189,20 @@ namespace SYNEVEL.FileUtility
         {
             var arrayList = new ArrayList();
             var count = a_Receivers.Count;
-            var num = 0;
-            if (num < count)
+            var i = 0;
+            if (i < count)
             {
                 do
                 {
                     var transferReceiver =
-                        a_Receivers[num] as TransferReceiver;
+                        a_Receivers[i] as TransferReceiver;
                     if (transferReceiver.MissingReceived == a_Value)
                     {
                         arrayList.Add(transferReceiver);
                     }
 
-                    num++;
-                } while (num < count);
+                    i++;
+                } while (i < count);
             }
 
             return arrayList;
