@@ -252,8 +252,8 @@ namespace SYNEVEL.FileUtility
                     v_Watcher.Close();
                     m_Watcher = null;
                 }
-                ShareList v_List2 = m_Shares;
-                if (v_List2 != null)
+                ShareList v_Shares = m_Shares;
+                if (v_Shares != null)
                 {
                     m_Shares.RemoveAll();
                     m_Shares = null;
@@ -267,13 +267,13 @@ namespace SYNEVEL.FileUtility
 			{
 				RawPacket v_InPacket = null;
 				RawPacket.Property v_Prop = null;
-				RawPacket.Property v_Prop1 = null;
+				RawPacket.Property v_RawTag = null;
 				PacketCommands v_PacketCmd = PacketCommands.New;
 				FileTransferType v_Type = FileTransferType.Send;
 				string    v_Path = null;
 				FileTransfer v_Transfer = null;
 				string    v_FilePath = null;
-				string    v_FilePath2 = null;
+				string    v_Hash = null;
 				ShareItem v_Share = null;
 				FileInfo[]  v_Files = null;
 				string    v_RemoteIP = null;
@@ -340,7 +340,7 @@ namespace SYNEVEL.FileUtility
 								v_RemoteIP = v_Prop.ValueString;
 							}
 
-							v_Prop1 = null;
+							v_RawTag = null;
 							v_Prop = v_InPacket.GetType(PacketProperties.TAG);
 							if (v_Prop != null)
 							{
@@ -351,7 +351,7 @@ namespace SYNEVEL.FileUtility
 								catch ( Exception v_Exception )
                 				{
 								    Logger.LoggerClient.Log.LogInformation("File", "FILE: " + v_Exception );
-									v_Prop1 = v_Prop;
+									v_RawTag = v_Prop;
 								}
 							}
 
@@ -371,7 +371,7 @@ namespace SYNEVEL.FileUtility
 				                v_Prop = v_InPacket.GetType(PacketProperties.HASH);
 				                if (v_Prop != null)
         	                    {
-        	                    	v_FilePath2 = v_Prop.ValueString;
+        	                    	v_Hash = v_Prop.ValueString;
         	                    }
 
                 				v_Prop = v_InPacket.GetType(PacketProperties.SHARE_PATH);		
@@ -401,7 +401,7 @@ namespace SYNEVEL.FileUtility
 
                                 // Only the name's last part is taken, so the file stays in the share (or in SaveTo)
                                 v_Transfer = FileTransfer.InitReceiving(this, a_Classroom, a_Dest, a_Sender, v_Path + Misc.GetFileName(v_FilePath), v_TransferSize, v_ClientId);
-                                v_Transfer.Hash = v_FilePath2;
+                                v_Transfer.Hash = v_Hash;
                                 v_Transfer.IP = v_RemoteIP;
 
                                 v_Transfer.Tag = v_Tag;
@@ -429,8 +429,7 @@ namespace SYNEVEL.FileUtility
                 					SendError(a_Classroom, a_Sender, v_FilePath, FileTransferType.Receive, v_Tag, FileTransferError.FileNotFound);
                 					break;
                 				}
-								object v_Tag2 = v_Tag != null ? v_Tag : v_Prop1;
-                				Send(a_Classroom, a_Sender, null, v_Share.Path + v_FilePath, v_RemoteIP, v_Tag2, false );
+                				Send(a_Classroom, a_Sender, null, v_Share.Path + v_FilePath, v_RemoteIP, v_Tag != null ? v_Tag : v_RawTag, false );
                 			}
                 			else
                 			{
@@ -802,12 +801,12 @@ namespace SYNEVEL.FileUtility
 								v_Prop = v_InPacket.GetType(PacketProperties.MULTICAST_TRANSFER);
                 				if (v_Prop != null)
                 				{
-                					v_Multicast = (v_Prop.ValueInt != 0 ? true : false);
+                					v_Multicast = v_Prop.ValueInt != 0;
 								}
 								v_Prop = v_InPacket.GetType(PacketProperties.UDP_UNI);
                 				if (v_Prop != null)
                 				{
-        		    				v_Transfer.UseUdpUnicast = (v_Prop.ValueInt != 0 ? true : false);
+        		    				v_Transfer.UseUdpUnicast = v_Prop.ValueInt != 0;
 								}
 
                 				v_Transfer.IP = v_Address;
@@ -932,12 +931,11 @@ namespace SYNEVEL.FileUtility
 
 			v_Packet = new RawPacket();
             RawPacket.Property v_Prop;
-            RawPacket.Property v_Prop3;
 
             v_Prop = new RawPacket.Property(PacketProperties.PRODUCT, (int)PacketCommands.ShareList);
             v_Packet.Add(v_Prop);
-            v_Prop3 = new RawPacket.Property(PacketProperties.TRANSFER_TYPE, FileTransferType.Send);
-			v_Packet.Add(v_Prop3);
+            v_Prop = new RawPacket.Property(PacketProperties.TRANSFER_TYPE, FileTransferType.Send);
+			v_Packet.Add(v_Prop);
             v_Prop = new RawPacket.Property(PacketProperties.SHARE_SIZE, v_Shares.Length);
             v_Packet.Add(v_Prop);
 
@@ -1395,12 +1393,11 @@ namespace SYNEVEL.FileUtility
 			}
             v_Packet = new RawPacket();
             RawPacket.Property v_Prop;
-            RawPacket.Property v_Prop1;
                 
             v_Prop = new RawPacket.Property(PacketProperties.PRODUCT, (int)PacketCommands.FolderUpdated);
             v_Packet.Add(v_Prop);
-            v_Prop1 = new RawPacket.Property(PacketProperties.SHARE_PATH, v_Share);
-            v_Packet.Add(v_Prop1);
+            v_Prop = new RawPacket.Property(PacketProperties.SHARE_PATH, v_Share);
+            v_Packet.Add(v_Prop);
             v_Prop = new RawPacket.Property(PacketProperties.UPDATE, v_Update);
             v_Packet.Add(v_Prop);
             SendPacket( a_Classroom, a_Receiver, v_Packet );
