@@ -212,13 +212,12 @@ namespace SYNEVEL.FileUtility
 
         private void StartThread()
         {
-            var runThread = true;
             Monitor.Enter(m_MonitorObject);
             try
             {
                 // RunThread takes the same monitor again, which is allowed because Monitor is
                 // re-entrant.
-                if (RunThread == runThread)
+                if (RunThread == true)
                 {
                     return;
                 }
@@ -263,12 +262,9 @@ namespace SYNEVEL.FileUtility
 
         private void WatcherThread()
         {
-            const bool valueTrue = true;
             Watch watch = null;
             FileInfo[] fileinfo = null;
             ArrayList watches_update = new ArrayList();
-
-            DirectoryNotFoundException notfoundex = null;
 
             Logger.LoggerClient.Log.LogInformation("File", ("FILE: " + "Watcher thread started"));
             while (RunThread == true)
@@ -300,8 +296,7 @@ namespace SYNEVEL.FileUtility
                             }
                             catch (DirectoryNotFoundException dnfex)
                             {
-                                notfoundex = dnfex;
-                                Logger.LoggerClient.Log.LogInformation("File", ("FILE: " + notfoundex));
+                                Logger.LoggerClient.Log.LogInformation("File", ("FILE: " + dnfex));
                                 fileinfo = new FileInfo[0];
                             }
                             // different is true as initial read
@@ -329,7 +324,7 @@ namespace SYNEVEL.FileUtility
                                     }
                                 }
                             }
-                            if (different == valueTrue)
+                            if (different == true)
                             {
                                 watches_update.Add(watch);
                             }
