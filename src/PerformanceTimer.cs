@@ -18,27 +18,27 @@ internal class PerformanceTimer : IDisposable
 
     public double Duration(TimeFormat a_TimeFormat)
     {
-        double num;
+        double multiplier;
         switch (a_TimeFormat)
         {
             case TimeFormat.ms:
                 // The multiplier turns seconds into the requested unit. For example, 500 ticks at
                 // 1000 ticks per second with ms gives 0.5 × 1000 = 500.
-                num = 1000.0;
+                multiplier = 1000.0;
                 break;
             case TimeFormat.ns:
-                num = 1000000000.0;
+                multiplier = 1000000000.0;
                 break;
             case TimeFormat.s:
-                num = 1.0;
+                multiplier = 1.0;
                 break;
             default:
                 // Unknown values scale by 1,000,000.
-                num = 1000000.0;
+                multiplier = 1000000.0;
                 break;
         }
 
-        return (m_iStop - m_iStart) / (double)m_iFrequency * num;
+        return (m_iStop - m_iStart) / (double)m_iFrequency * multiplier;
     }
 
     public double Duration() =>
